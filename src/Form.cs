@@ -286,7 +286,7 @@ public class Form1 : Form
         };
         ApplyWin98Style();
         LoadRdpLastProfile();
-        LoadAppSettings();
+        Load += (_, _) => LoadAppSettings();
         Shown += (_, _) => _ = ConnectRdpOnStartupAsync();
     }
 
@@ -429,9 +429,9 @@ public class Form1 : Form
         try
         {
             var result = await Task.Run(() => Rdp.TestConnection(Rdp.ParseServers(_rdpServer), _rdpLogin, _rdpPassword));
-            _rdpConnected = result.ok;
-            Logger.Info($"ConnectRdpOnStartup: ok={result.ok}, msg='{result.message}'");
-            msg = (_rdpConnected ? "Подключение установлено." : "Не подключено.") + "\n\n" + result.message;
+            _rdpConnected = result.Ok;
+            Logger.Info($"ConnectRdpOnStartup: ok={result.Ok}, msg='{result.Message}'");
+            msg = (_rdpConnected ? "Подключение установлено." : "Не подключено.") + "\n\n" + result.Message;
         }
         catch (Exception ex)
         {
@@ -952,7 +952,7 @@ public class Form1 : Form
     }
 
     private static readonly Regex VhdxSidUserPattern = new(@"^S-1-\d+(?:-\d+)+_(?<Name>.+)$", RegexOptions.Compiled);
-    private static readonly Regex SidPattern = new(@"\bS-1-\d+-\d+(?:-\d+)+\b", RegexOptions.Compiled);
+    private static readonly Regex SidPattern = new(@"\bS-1-\d+(?:-\d+)+\b", RegexOptions.Compiled);
 
     private static string? GetAccountFromFileName(FileInfo file)
     {

@@ -86,7 +86,8 @@ internal static class Rdp
 
     /// <summary>Parses a comma-, semicolon- or space-separated list of terminal servers.</summary>
     public static List<string> ParseServers(string servers) =>
-        servers.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        servers.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+               .Select(s => s.Trim())
                .Where(s => !string.IsNullOrWhiteSpace(s))
                .ToList();
 
@@ -99,9 +100,8 @@ internal static class Rdp
         string? sample = null;
         var errors = new List<string>();
         Logger.Info($"Rdp.TestConnection: entered=[{string.Join("; ", entered)}] login='{login}'");
-        try
-        {
-            ExecuteImpersonated(login, password, () =>
+        Exception? failure = null;
+        Action scan = () =>
             {
                 foreach (string server in DiscoverServers(entered))
                 {
@@ -116,18 +116,29 @@ internal static class Rdp
                     }
                     catch (Exception ex) { errors.Add($"{server}: {ex.Message}"); }
                 }
-            });
+            };
+        // Pass 1 – impersonating the login.
+        try
+        {
+            ExecuteImpersonated(login, password, scan);
         }
         catch (Exception ex)
         {
             Logger.Error($"Rdp.TestConnection: overall exception: {ex.Message}");
-            return (false, "Соединение не установлено: " + ex.Message);
+            failure = ex;
+        }
+
+        // Pass 2 – as the current user.
+        if (sample is null)
+        {
+            errors.Clear();
+            scan();
         }
         Logger.Info($"Rdp.TestConnection: result ok={sample is not null}, errors=[{string.Join("; ", errors)}], sample='{sample}'");
 
         if (sample is null)
             return (false, "Соединение не установлено: " +
-                (errors.Count > 0 ? string.Join("; ", errors) : "ни один сервер не отвечает"));
+                (errors.Count > 0 ? string.Join("; ", errors) : failure?.Message ?? "ни один сервер не отвечает"));
 
         return (true, $"Соединение установлено. Учётная запись для примера: {sample}");
     }
@@ -172,7 +183,7 @@ internal static class Rdp
                         s.Server = server;
                         Logger.Debug($"Rdp.FindSessions: MATCH server={server} id={s.Id} name={s.Name} user={s.User} state={s.State}");
                         // same user may have more than one session – key by server+id
-                        result.TryAdd((server.ToLowerInvariant(), s.Id), s);
+                        if (!result.ContainsKey((server.ToLowerInvariant(), s.Id))) result.Add((server.ToLowerInvariant(), s.Id), s);
                     }
                 }
             };
@@ -359,7 +370,7 @@ internal static class Rdp
         string? domain = null;
         if (login.Contains('\\'))
         {
-            var parts = login.Split('\\', 2);
+            var parts = login.Split(new[] { '\\' }, 2);
             domain = parts[0];
             user = parts[1];
         }
