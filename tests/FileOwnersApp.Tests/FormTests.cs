@@ -63,12 +63,28 @@ public class FormTests
         Ui.WaitIdle(form);
         Assert.Equal(new[] { "top.vhdx" }, Ui.Column(form, 1));
         Assert.Equal("Нет", Ui.Row(form, "top.vhdx").Cells[2].Value);
+        Assert.Equal("ACL не поддерживается (FAT/exFAT/сеть?)", Ui.Row(form, "top.vhdx").Cells[6].Value);
         Assert.Equal(box.Folder, RdpProfiles.Load().LastFolder);
 
         Ui.Field<CheckBox>(form, "_cbSubfolders").Checked = true;
         Ui.Field<Button>(form, "_btnRefresh").PerformClick();
         Ui.WaitIdle(form);
         Assert.Equal(new[] { "inner.vhdx", "top.vhdx" }, Ui.Column(form, 1).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void One_file_is_listed_and_its_folder_saved()
+    {
+        using var box = new Sandbox("S-1-5-21-1-2-3-1001_ivanov.vhdx", "other.vhdx");
+        var form = Ui.Show();
+
+        using (new Dialogs(Dialogs.Choose(box.PathOf("S-1-5-21-1-2-3-1001_ivanov.vhdx"))))
+            Ui.Field<Button>(form, "_btnFile").PerformClick();
+        Ui.WaitIdle(form);
+
+        Assert.Equal(new[] { "S-1-5-21-1-2-3-1001_ivanov.vhdx" }, Ui.Column(form, 1));
+        Assert.Equal(new[] { "ivanov" }, Ui.Column(form, 4));
+        Assert.Equal(box.Folder, RdpProfiles.Load().LastFolder);
     }
 
     [Fact]
