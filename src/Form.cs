@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.DirectoryServices.AccountManagement;
 using System.Security.AccessControl;
@@ -44,7 +45,7 @@ public class Form1 : Form
     private bool _lastBtnMove;
     private bool _lastBtnRdpKick;
     private List<FileInfo> _files = new();
-    private readonly Dictionary<string, (string Name, bool? IsDeleted)> _adCache = new();
+    private readonly ConcurrentDictionary<string, (string Name, bool? IsDeleted)> _adCache = new();
 
     public Form1()
     {
@@ -732,6 +733,7 @@ public class Form1 : Form
         }
 
         data.LastProfile = profileName;
+        _rdpProfileName = profileName;
         RdpProfiles.Save(data);
 
         return (txtServer.Text.Trim(), txtLogin.Text.Trim(), txtPassword.Text, connected);
@@ -889,7 +891,7 @@ public class Form1 : Form
         _txtFolder.Text = dialog.SelectedPath;
         SaveLastFolder(dialog.SelectedPath);
         var option = _cbSubfolders.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-        LoadFiles(Directory.EnumerateFiles(dialog.SelectedPath, "*", option).Select(f => new FileInfo(f)));
+        LoadFiles(EnumerateFilesSkippingDenied(dialog.SelectedPath, option).Select(f => new FileInfo(f)));
     }
 
     private void SelectFile()
@@ -1427,7 +1429,28 @@ public class Form1 : Form
         }
 
         var option = _cbSubfolders.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-        LoadFiles(Directory.EnumerateFiles(_txtFolder.Text, "*", option).Select(f => new FileInfo(f)));
+        LoadFiles(EnumerateFilesSkippingDenied(_txtFolder.Text, option).Select(f => new FileInfo(f)));
+    }
+
+    // Directory.EnumerateFiles stops at the first subfolder that denies access; such subfolders are passed over.
+    private static List<string> EnumerateFilesSkippingDenied(string folder, SearchOption option)
+    {
+        var files = Directory.GetFiles(folder).ToList();
+        if (option == SearchOption.AllDirectories)
+        {
+            foreach (string dir in Directory.GetDirectories(folder))
+            {
+                try
+                {
+                    files.AddRange(EnumerateFilesSkippingDenied(dir, option));
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+
+        return files;
     }
 
     private void FindNext()

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace FileOwnersApp.Tests;
@@ -52,10 +53,13 @@ public class FormTests
         Assert.False(RdpProfiles.Load().LogEnabled);
     }
 
+    [DllImport("libc")] private static extern int chmod(string path, int mode);
+    [DllImport("libc")] private static extern int setfsuid(int uid);
+
     [Fact]
     public void Folder_is_listed_with_subfolders_only_when_asked_and_saved()
     {
-        using var box = new Sandbox("top.vhdx", "sub/inner.vhdx");
+        using var box = new Sandbox("top.vhdx", "sub/inner.vhdx", "locked/hidden.vhdx");
         var form = Ui.Show();
 
         using (new Dialogs(Dialogs.Choose(box.Folder)))
@@ -66,8 +70,12 @@ public class FormTests
         Assert.Equal("ACL не поддерживается (FAT/exFAT/сеть?)", Ui.Row(form, "top.vhdx").Cells[6].Value);
         Assert.Equal(box.Folder, RdpProfiles.Load().LastFolder);
 
+        // a subfolder that denies access is passed over; root reads everything, so this thread acts as nobody
+        chmod(box.PathOf("locked"), 0);
         Ui.Field<CheckBox>(form, "_cbSubfolders").Checked = true;
-        Ui.Field<Button>(form, "_btnRefresh").PerformClick();
+        int uid = setfsuid(65534);
+        try { Ui.Field<Button>(form, "_btnRefresh").PerformClick(); }
+        finally { setfsuid(uid); }
         Ui.WaitIdle(form);
         Assert.Equal(new[] { "inner.vhdx", "top.vhdx" }, Ui.Column(form, 1).OrderBy(n => n));
     }

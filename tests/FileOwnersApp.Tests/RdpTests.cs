@@ -45,7 +45,8 @@ public class RdpTests
     {
         using var box = new Sandbox("ivanov.vhdx", "petrov.vhdx");
         box.Settings("{ \"LastFolder\": \"FOLDER\", \"LastProfile\": \"farm\", " +
-                     "\"Profiles\": [ { \"Name\": \"farm\", \"Server\": \"ts1\", \"Login\": \"CORP\\\\admin\" } ] }");
+                     "\"Profiles\": [ { \"Name\": \"farm\", \"Server\": \"ts1\", \"Login\": \"CORP\\\\admin\" }, " +
+                     "{ \"Name\": \"spare\", \"Server\": \"ts2\", \"Login\": \"CORP\\\\admin\" } ] }");
         File.WriteAllText(box.SessionsTable, "ts1\t2\tRDP-Tcp#1\tivanov\t0\nts1\t3\tRDP-Tcp#2\tpetrov\t0\n");
         var form = Ui.Show();
 
@@ -55,13 +56,27 @@ public class RdpTests
         Assert.True(Ui.Field<Button>(form, "_btnRdpKick").Enabled);
 
         Ui.Tick(form, "ivanov.vhdx");
-        using var dialogs = new Dialogs(Dialogs.Press(DialogResult.Yes), Dialogs.Press(DialogResult.OK));
-        Ui.Field<Button>(form, "_btnRdpKick").PerformClick();
-        Ui.Pump(() => dialogs.Messages.Count == 2);
+        using (var dialogs = new Dialogs(Dialogs.Press(DialogResult.Yes), Dialogs.Press(DialogResult.OK)))
+        {
+            Ui.Field<Button>(form, "_btnRdpKick").PerformClick();
+            Ui.Pump(() => dialogs.Messages.Count == 2);
+            Assert.Contains("ID 2: ts1/RDP-Tcp#1  (ivanov)  [Активна]", dialogs.Messages[0]);
+            Assert.Equal("Завершено сессий: 1 из 1.", dialogs.Messages[1]);
+        }
 
-        Assert.Contains("ID 2: ts1/RDP-Tcp#1  (ivanov)  [Активна]", dialogs.Messages[0]);
-        Assert.Equal("Завершено сессий: 1 из 1.", dialogs.Messages[1]);
         Assert.Equal(new[] { "ts1\t3\tRDP-Tcp#2\tpetrov\t0" }, File.ReadAllLines(box.SessionsTable));
+
+        // another profile picked in the settings is applied, and the settings open on it next time
+        string shown = "";
+        using (new Dialogs(f => { f.Controls.OfType<ComboBox>().Single().SelectedIndex = 1; f.DialogResult = DialogResult.OK; },
+                           f => { shown = f.Controls.OfType<ComboBox>().Single().Text; f.DialogResult = DialogResult.Cancel; }))
+        {
+            Ui.Field<Button>(form, "_btnRdpSettings").PerformClick();
+            Ui.Field<Button>(form, "_btnRdpSettings").PerformClick();
+        }
+
+        Assert.Equal("ts2", Ui.Field<string>(form, "_rdpServer"));
+        Assert.Equal("spare", shown);
     }
 
     [Fact]
