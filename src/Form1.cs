@@ -27,8 +27,8 @@ public class Form1 : Form
     private readonly Button _btnRdpSettings;
     private readonly Button _btnRdpKick;
     private readonly Button _btnRefresh;
-    private readonly (Control c, int left, int row)[] _topRow;
-    private readonly (Control c, int left, int row)[] _btnRow;
+    private readonly (Control c, int left, int offsetY)[] _topRow;
+    private readonly (Control c, int left, int offsetY)[] _btnRow;
     private readonly ToolStripMenuItem _ctxClose;
     private readonly ToolStripMenuItem _ctxMove;
     private readonly ToolStripMenuItem _ctxRdpKick;
@@ -292,7 +292,7 @@ public class Form1 : Form
     }
 
     private static List<(Control Item, int Left, int Row)> Flow(
-        (Control c, int left, int row)[] group, int avail, int leftMargin, int gap)
+        (Control c, int left, int offsetY)[] group, int avail, int leftMargin, int gap)
     {
         var result = new List<(Control, int, int)>();
         int rowIdx = 0;
@@ -332,14 +332,14 @@ public class Form1 : Form
 
         foreach (var (ctrl, left, idx) in tPos)
         {
-            int si = _topRow.First(s => s.c == ctrl).row;
-            ctrl.Location = new Point(left, topY + idx * rowH + si);
+            int offsetY = _topRow.First(s => s.c == ctrl).offsetY;
+            ctrl.Location = new Point(left, topY + idx * rowH + offsetY);
         }
 
         foreach (var (ctrl, left, idx) in bPos)
         {
-            int si = _btnRow.First(s => s.c == ctrl).row;
-            ctrl.Location = new Point(left, btnY + idx * rowH + si);
+            int offsetY = _btnRow.First(s => s.c == ctrl).offsetY;
+            ctrl.Location = new Point(left, btnY + idx * rowH + offsetY);
         }
 
         int gridTop = btnY + bPos.Max(p => p.Row) * rowH + 27 + 2;
@@ -1173,9 +1173,9 @@ public class Form1 : Form
         var openFiles = OpenFiles.GetOpenFiles();
         var matches = new List<(int Id, string Path, string User)>();
         Logger.Debug($"CloseSelectedFiles: openFiles.Count={openFiles.Count}");
-        foreach (var (Id, Path, User) in openFiles)
+        foreach (var (id, path, user) in openFiles)
         {
-            Logger.Debug($"CloseSelectedFiles: service entry id={Id} user='{User}' path='{Path}'");
+            Logger.Debug($"CloseSelectedFiles: service entry id={id} user='{user}' path='{path}'");
         }
 
         var byName = new Dictionary<string, List<(int Id, string Path, string User)>>(StringComparer.OrdinalIgnoreCase);

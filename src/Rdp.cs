@@ -335,7 +335,7 @@ internal static class Rdp
                     {
                         Id = info.SessionId,
                         Name = Marshal.PtrToStringUni(info.pWinStationName) ?? "",
-                        User = QueryString(h, info.SessionId),
+                        User = QueryUserName(h, info.SessionId),
                         State = info.State,
                     };
                     list.Add(s);
@@ -349,7 +349,7 @@ internal static class Rdp
         return list;
     }
 
-    private static string QueryString(IntPtr hServer, int sessionId)
+    private static string QueryUserName(IntPtr hServer, int sessionId)
     {
         if (!WTSQuerySessionInformationW(hServer, sessionId, WTSUserName, out IntPtr buf, out _)
             || buf == IntPtr.Zero)
