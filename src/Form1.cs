@@ -1040,7 +1040,7 @@ public class Form1 : Form
             return cached;
         }
 
-        var result = ((string)name, (bool?)null);
+        var result = (name, (bool?)null);
 
         if (name.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase))
         {
@@ -1354,14 +1354,13 @@ public class Form1 : Form
 
     private static bool PathsMatch(string entryPath, string localFullPath, string fileName)
     {
-        string ep = NormalizePath(entryPath);
-        string ap = localFullPath; // уже нормализован вызывающим
+        string ep = NormalizePath(entryPath); // localFullPath уже нормализован вызывающим
         if (string.IsNullOrEmpty(ep))
         {
             return false;
         }
 
-        return ep.Equals(ap, StringComparison.OrdinalIgnoreCase) ||
+        return ep.Equals(localFullPath, StringComparison.OrdinalIgnoreCase) ||
                ep.EndsWith("\\" + fileName, StringComparison.OrdinalIgnoreCase) ||
                Path.GetFileName(ep).Equals(fileName, StringComparison.OrdinalIgnoreCase);
     }

@@ -39,7 +39,7 @@ internal static class OpenFiles
             if (rc != 0)
                 Logger.Error($"GetOpenFiles: NetFileEnum failed rc={rc} (resume={resume}), entries={entriesRead}");
             else
-                Logger.Debug($"GetOpenFiles: no open-by-network files (entries=0)");
+                Logger.Debug("GetOpenFiles: no open-by-network files (entries=0)");
             return result;
         }
 

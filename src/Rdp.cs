@@ -314,7 +314,7 @@ internal static class Rdp
         {
             int err = Marshal.GetLastWin32Error();
             Logger.Error($"Rdp.EnumerateSessions: WTSOpenServer('{server}') failed err={err}");
-            throw new Win32Exception(err, $"Не удалось открыть сервер");
+            throw new Win32Exception(err, "Не удалось открыть сервер");
         }
         try
         {
@@ -322,7 +322,7 @@ internal static class Rdp
             {
                 int err = Marshal.GetLastWin32Error();
                 Logger.Error($"Rdp.EnumerateSessions: server='{server}' WTSEnumerateSessionsW failed err={err}");
-                throw new Win32Exception(err, $"Не удалось получить список сессий");
+                throw new Win32Exception(err, "Не удалось получить список сессий");
             }
             try
             {
